@@ -85,31 +85,34 @@ namespace PptPointer {
 
         [Fact]
         public void WindowGuidesThenSendsTheShowUntilDisconnectOrClose() {
-            Environment.SetEnvironmentVariable("PPTPOINTER_DECKS", null);
-            Environment.SetEnvironmentVariable("PPTPOINTER_PHONES", null);
+            var phone = new TcpListener(IPAddress.Loopback, 0);
+            phone.Start();
+            string phones = ((IPEndPoint)phone.LocalEndpoint).Port + "=Pixel", show = Deck("Intro\nHello\n---\nThanks\nBye");
+            Environment.SetEnvironmentVariable("PPTPOINTER_PHONES", phones);
             using (var form = new ConnectionForm()) {
                 form.Show();
                 Application.DoEvents();
-                ComboBox phones = Field<ComboBox>(form, "phones"), decks = Field<ComboBox>(form, "decks");
+                ComboBox phoneList = Field<ComboBox>(form, "phones"), decks = Field<ComboBox>(form, "decks");
                 Button connect = Field<Button>(form, "connect"), refresh = Field<Button>(form, "refresh");
                 Label status = Field<Label>(form, "status");
-                Assert.Equal("Turn on Bluetooth and pair your phone first.", status.Text);
-                Environment.SetEnvironmentVariable("PPTPOINTER_PHONES", ";");
-                refresh.PerformClick();
-                Assert.Equal("Open your presentation in PowerPoint first.", status.Text);
-                string show = Deck("Intro\nHello\n---\nThanks\nBye");
-                refresh.PerformClick();
-                Assert.Equal("Turn on Bluetooth and pair your phone first.", status.Text);
-                var phone = new TcpListener(IPAddress.Loopback, 0);
-                phone.Start();
-                Environment.SetEnvironmentVariable("PPTPOINTER_PHONES", ((IPEndPoint)phone.LocalEndpoint).Port + "=Pixel");
-                refresh.PerformClick();
-                Assert.Equal("Pixel Talk.pptx Select your phone and presentation, then connect.", phones.Items[0] + " " + decks.Items[0] + " " + status.Text);
+                Assert.Equal("Pixel Talk.pptx Select your phone and presentation, then connect.", phoneList.Items[0] + " " + decks.Items[0] + " " + status.Text);
                 connect.PerformClick();
                 Assert.Equal("Select a paired phone and an open presentation.", status.Text);
-                phones.SelectedIndex = decks.SelectedIndex = 0;
+                Environment.SetEnvironmentVariable("PPTPOINTER_PHONES", ";");
+                refresh.PerformClick();
+                Assert.Equal("Turn on Bluetooth and pair your phone first.", status.Text);
+                Environment.SetEnvironmentVariable("PPTPOINTER_DECKS", null);
+                refresh.PerformClick();
+                Assert.Equal("Open your presentation in PowerPoint first.", status.Text);
+                Environment.SetEnvironmentVariable("PPTPOINTER_PHONES", null);
+                refresh.PerformClick();
+                Assert.Equal("Turn on Bluetooth and pair your phone first.", status.Text);
+                Environment.SetEnvironmentVariable("PPTPOINTER_PHONES", phones);
+                Environment.SetEnvironmentVariable("PPTPOINTER_DECKS", Path.GetDirectoryName(show));
+                refresh.PerformClick();
+                phoneList.SelectedIndex = decks.SelectedIndex = 0;
                 connect.PerformClick();
-                Assert.False(phones.Enabled || decks.Enabled || refresh.Enabled);
+                Assert.False(phoneList.Enabled || decks.Enabled || refresh.Enabled);
                 using (StreamReader reader = Accept(phone)) {
                     Assert.Contains("\"kind\":\"waiting\"", Line(reader));
                     Assert.Equal("Connected. Start the slide show on your PC to follow it.", status.Text);
@@ -119,7 +122,7 @@ namespace PptPointer {
                     Assert.Equal("Connection stopped.", status.Text);
                     Assert.Null(Line(reader));
                 }
-                phones.SelectedIndex = decks.SelectedIndex = 0;
+                phoneList.SelectedIndex = decks.SelectedIndex = 0;
                 connect.PerformClick();
                 using (StreamReader reader = Accept(phone)) {
                     Assert.Contains("\"notes\":\"Bye\"", Line(reader));

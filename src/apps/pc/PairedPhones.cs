@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace PptPointer {
  public static class PairedPhones {
-  public static readonly Guid Service=new Guid("00001101-0000-1000-8000-00805F9B34FB");
+  static readonly Guid Service=new Guid("00001101-0000-1000-8000-00805F9B34FB");
   const AddressFamily Bth=(AddressFamily)32;
   [StructLayout(LayoutKind.Sequential)] struct BLUETOOTH_DEVICE_SEARCH_PARAMS{ public int dwSize; public bool fReturnAuthenticated,fReturnRemembered,fReturnUnknown,fReturnConnected,fIssueInquiry; public byte cTimeoutMultiplier; public IntPtr hRadio; }
   [StructLayout(LayoutKind.Sequential)] struct SYSTEMTIME{ public ushort wYear,wMonth,wDayOfWeek,wDay,wHour,wMinute,wSecond,wMilliseconds; }
