@@ -30,6 +30,7 @@ namespace PptPointer {
         static string Line(StreamReader phone) {
             var line = phone.ReadLineAsync();
             for (int i = 0; i < 1000 && !line.IsCompleted; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            Application.DoEvents();
             return line.IsCompleted ? line.Result : "(nothing came)";
         }
 
