@@ -14,17 +14,17 @@ namespace PptPointer {
   public ConnectionForm(){
    Text=W("PPT Pointer · PC 연결","PPT Pointer · PC connection"); ClientSize=new Size(500,425);MinimumSize=new Size(460,440);StartPosition=FormStartPosition.CenterScreen;
    BackColor=PcTheme.Background;ForeColor=PcTheme.Text;Font=new Font(SystemFonts.MessageBoxFont.FontFamily,10);
-   var a=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=9,AutoScroll=true}; Controls.Add(a);
-   a.Controls.Add(new Label{Text=W("발표 노트를 폰으로","Speaker notes on your phone"),AutoSize=true,Font=new Font(Font,FontStyle.Bold),Margin=new Padding(0,0,0,14)});
-   a.Controls.Add(new Label{Text=W("연결할 휴대폰","Phone to connect"),AutoSize=true});
-   phones.DropDownStyle=ComboBoxStyle.DropDownList;phones.Dock=DockStyle.Top;a.Controls.Add(phones);
-   a.Controls.Add(new Label{Text=W("전송할 PowerPoint 발표","PowerPoint presentation to share"),AutoSize=true,Margin=new Padding(0,12,0,0)});
-   decks.DropDownStyle=ComboBoxStyle.DropDownList;decks.Dock=DockStyle.Top;a.Controls.Add(decks);
-   status.AutoSize=true;status.MaximumSize=new Size(440,0);status.Margin=new Padding(0,16,0,8);a.Controls.Add(status);
+   var layout=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=9,AutoScroll=true}; Controls.Add(layout);
+   layout.Controls.Add(new Label{Text=W("발표 노트를 폰으로","Speaker notes on your phone"),AutoSize=true,Font=new Font(Font,FontStyle.Bold),Margin=new Padding(0,0,0,14)});
+   layout.Controls.Add(new Label{Text=W("연결할 휴대폰","Phone to connect"),AutoSize=true});
+   phones.DropDownStyle=ComboBoxStyle.DropDownList;phones.Dock=DockStyle.Top;layout.Controls.Add(phones);
+   layout.Controls.Add(new Label{Text=W("전송할 PowerPoint 발표","PowerPoint presentation to share"),AutoSize=true,Margin=new Padding(0,12,0,0)});
+   decks.DropDownStyle=ComboBoxStyle.DropDownList;decks.Dock=DockStyle.Top;layout.Controls.Add(decks);
+   status.AutoSize=true;status.MaximumSize=new Size(440,0);status.Margin=new Padding(0,16,0,8);layout.Controls.Add(status);
    var row=new FlowLayoutPanel{AutoSize=true,Dock=DockStyle.Fill};
    connect.Text=W("연결","Connect");connect.AutoSize=true;connect.BackColor=PcTheme.Primary;connect.ForeColor=PcTheme.OnPrimary;connect.FlatStyle=FlatStyle.Flat;
-   refresh.Text=W("목록 새로고침","Refresh lists");refresh.AutoSize=true;row.Controls.Add(connect);row.Controls.Add(refresh);a.Controls.Add(row);
-   a.Controls.Add(new Label{Text=W("폰에서 ‘PC 자동’을 선택하세요.\n선택한 발표의 현재 노트만 Bluetooth로 전송합니다.\n창을 닫으면 연결이 끝납니다. 설치·로그인·클라우드 전송이 없습니다.","Choose PC live on the phone. Only the current notes from your selected presentation are sent over Bluetooth. Close this window to stop. No installation, login or cloud upload."),AutoSize=true,MaximumSize=new Size(440,0),ForeColor=PcTheme.Muted,Margin=new Padding(0,16,0,0)});
+   refresh.Text=W("목록 새로고침","Refresh lists");refresh.AutoSize=true;row.Controls.Add(connect);row.Controls.Add(refresh);layout.Controls.Add(row);
+   layout.Controls.Add(new Label{Text=W("폰에서 ‘PC 자동’을 선택하세요.\n선택한 발표의 현재 노트만 Bluetooth로 전송합니다.\n창을 닫으면 연결이 끝납니다. 설치·로그인·클라우드 전송이 없습니다.","Choose PC live on the phone. Only the current notes from your selected presentation are sent over Bluetooth. Close this window to stop. No installation, login or cloud upload."),AutoSize=true,MaximumSize=new Size(440,0),ForeColor=PcTheme.Muted,Margin=new Padding(0,16,0,0)});
    refresh.Click+=delegate{RefreshLists();};connect.Click+=delegate{ToggleConnection();};
    poll.Interval=300; poll.Tick+=delegate{ if(sender!=null){ var s=reader.Poll(); sender.Update(s); if(s.kind=="unavailable") status.Text=W("선택한 발표를 읽지 못했습니다. 발표가 열려 있는지 확인하세요.","Cannot read the selected presentation. Check that it is still open.");} };
    Shown+=delegate{RefreshLists();};FormClosed+=delegate{Stop();reader.Dispose();poll.Dispose();};
