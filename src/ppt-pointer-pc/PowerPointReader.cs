@@ -74,7 +74,7 @@ namespace PptPointer {
 
         public Snapshot Poll() {
             if (selected == null) return new Snapshot();
-            dynamic window = null, view = null, slide = null, presentation = null, slides = null, slideShape = null, titleShape = null;
+            dynamic window = null, view = null, slide = null, presentation = null, slides = null, shapes = null, titleShape = null;
             try {
                 try {
                     window = selected.Com.SlideShowWindow;
@@ -92,9 +92,9 @@ namespace PptPointer {
                 if (pages < 1 || pages > 10000) throw new InvalidOperationException("SLIDE_LIMIT");
                 int page = (int)slide.SlideIndex;
                 string title = "Slide " + page;
-                slideShape = slide.Shapes;
-                if ((int)slideShape.HasTitle != 0) {
-                    titleShape = slideShape.Title; title = Text(titleShape);
+                shapes = slide.Shapes;
+                if ((int)shapes.HasTitle != 0) {
+                    titleShape = shapes.Title; title = Text(titleShape);
                 }
                 string notes = Notes(slide);
                 bool? pointer = null;
@@ -105,7 +105,7 @@ namespace PptPointer {
                 return new Snapshot { kind = "slide", title = Limit(selected.Name, 200), page = page, pages = pages, slideId = Convert.ToString(slide.SlideID), slideTitle = Limit(title, 500), notes = Limit(notes, 50000), truncated = notes.Length > 50000, pointer = pointer, black = state == 3 };
             } catch (Exception) {
                 return new Snapshot { kind = "unavailable", title = Limit(selected.Name, 200) };
-            } finally { Release(presentation); Release(titleShape); Release(slideShape); Release(slides); Release(slide); Release(view); Release(window); }
+            } finally { Release(presentation); Release(titleShape); Release(shapes); Release(slides); Release(slide); Release(view); Release(window); }
         }
 
         public void Dispose() {
